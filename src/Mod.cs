@@ -18,6 +18,18 @@ public class Mod : IMod
     private Config.Config                config;
     private LootDirector                 director;
 
+    public void StartEx(IModLoaderV1 loaderApi, IModConfigV1 modConfig) {
+        logger = loaderApi.GetLogger();
+        rnsReloadedRef = loaderApi.GetController<IRNSReloaded>();
+        hooksRef = loaderApi.GetController<IReloadedHooks>();
+        config = new Configurator(loaderApi.GetModConfigDirectory(modConfig.ModId)).GetConfiguration<Config.Config>(0);
+        // Without RNSReloaded, Ready runs at once, so its warning is logged.
+        if (rnsReloadedRef != null && rnsReloadedRef.TryGetTarget(out var rnsReloaded))
+            rnsReloaded.OnReady += Ready;
+        else
+            Ready();
+    }
+
     /// <summary>
     /// Installs the loot hooks, unless the mod is disabled in config or the
     /// required interfaces are unavailable.
