@@ -39,15 +39,17 @@ public sealed unsafe class ItemSystem
 
     public CInstance* Instance { get; }
 
-    public RValue* Cell(int row, int cell) =>
-        game.ArrayGetEntry(game.ArrayGetEntry(game.FindValue(Instance, "slots"), row), cell);
+    public RValue* Cell(int row, int cell) => game.ArrayGetEntry(Slots(row), cell);
 
     /// <summary>The data ids of the row's cells; NaN for a cell that holds none.</summary>
     public double[] Row(int row)
     {
         var ids = new double[Length(row)];
         for (var cell = 0; cell < ids.Length; cell++)
-            ids[cell] = DataId(row, cell) == null ? double.NaN : Number(DataId(row, cell));
+        {
+            var dataId = DataId(row, cell);
+            ids[cell] = dataId == null ? double.NaN : Number(dataId);
+        }
         return ids;
     }
 
@@ -57,7 +59,9 @@ public sealed unsafe class ItemSystem
             *DataId(row, cell) = new RValue(ids[cell]);
     }
 
-    private int Length(int row) => (int)game.ArrayGetLength(game.ArrayGetEntry(game.FindValue(Instance, "slots"), row))!.Value.Real;
+    private RValue* Slots(int row) => game.ArrayGetEntry(game.FindValue(Instance, "slots"), row);
+
+    private int Length(int row) => (int)game.ArrayGetLength(Slots(row))!.Value.Real;
 
     private RValue* DataId(int row, int cell) => game.ArrayGetEntry(Cell(row, cell), 1);
 
