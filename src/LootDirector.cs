@@ -138,13 +138,12 @@ public sealed class LootDirector
 
                 // Each lambda carries its own script name. That is how one detour body serves
                 // every effect script and keys both the counters and the original lookup.
-                var scriptName = name;
                 var hook = hooks.CreateHook<ScriptDelegate>(
-                    (self, other, ret, argc, argv) => EffectPlayDetour(scriptName, self, other, ret, argc, argv),
+                    (self, other, ret, argc, argv) => EffectPlayDetour(name, self, other, ret, argc, argv),
                     (long)data->Functions->Function);
                 // The hook goes into the dictionary before Activate and Enable, so by the time a
                 // call can reach EffectPlayDetour its original is already registered.
-                effectHooks[scriptName] = hook;
+                effectHooks[name] = hook;
                 hook.Activate();
                 hook.Enable();
             }
@@ -210,7 +209,7 @@ public sealed class LootDirector
     {
         try
         {
-            if ((nint)self == 0)
+            if (self == null)
                 return;
 
             if (!decoKeysDumped)
@@ -356,13 +355,12 @@ public sealed class LootDirector
                     continue;
                 }
 
-                var scriptName = name;
                 var hook = hooks.CreateHook<ScriptDelegate>(
-                    (self, other, ret, argc, argv) => ProbeDetour(scriptName, self, other, ret, argc, argv),
+                    (self, other, ret, argc, argv) => ProbeDetour(name, self, other, ret, argc, argv),
                     (long)data->Functions->Function);
                 // Registered before Enable for the same reason: ProbeDetour finds its original
                 // through this dictionary, and a call that finds nothing is dropped.
-                probeHooks[scriptName] = hook;
+                probeHooks[name] = hook;
                 hook.Activate();
                 hook.Enable();
             }
@@ -914,7 +912,7 @@ public sealed class LootDirector
             // that script's one dump.
             if (!selfKeysDumped.Add(script))
                 return;
-            if ((nint)self == 0)
+            if (self == null)
             {
                 Log($"{script}: self was null.");
                 return;
